@@ -82,6 +82,52 @@ namespace Windows.Win32.Security.Cryptography
 }
 namespace Windows.Win32.Security.Cryptography
 {
+	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.49-beta+91f5c15987")]
+	internal struct CERT_PUBLIC_KEY_INFO
+	{
+		internal CRYPT_ALGORITHM_IDENTIFIER Algorithm;
+		internal CRYPT_BIT_BLOB PublicKey;
+	}
+}
+namespace Windows.Win32.Security.Cryptography
+{
+	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.49-beta+91f5c15987")]
+	[global::System.Flags]
+	internal enum CERT_QUERY_ENCODING_TYPE : uint
+	{
+		X509_ASN_ENCODING = 0x00000001,
+	}
+}
+namespace Windows.Win32.Security.Cryptography
+{
+	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.49-beta+91f5c15987")]
+	internal struct CRYPT_ALGORITHM_IDENTIFIER
+	{
+		internal global::Windows.Win32.Foundation.PSTR pszObjId;
+		internal CRYPT_INTEGER_BLOB Parameters;
+	}
+}
+namespace Windows.Win32.Security.Cryptography
+{
+	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.49-beta+91f5c15987")]
+	internal struct CRYPT_BIT_BLOB
+	{
+		internal uint cbData;
+		internal unsafe byte* pbData;
+		internal uint cUnusedBits;
+	}
+}
+namespace Windows.Win32.Security.Cryptography
+{
+	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.49-beta+91f5c15987")]
+	internal struct CRYPT_INTEGER_BLOB
+	{
+		internal uint cbData;
+		internal unsafe byte* pbData;
+	}
+}
+namespace Windows.Win32.Security.Cryptography
+{
 	[global::System.Diagnostics.DebuggerDisplayAttribute("{Value}")]
 	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Windows.CsWin32", "0.3.49-beta+91f5c15987")]
 	internal readonly struct HCERTSTORE : global::System.IEquatable<HCERTSTORE>
