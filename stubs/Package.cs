@@ -1,6 +1,5 @@
 // Stand-in for the identity of a registered Windows package (Windows.ApplicationModel.Package), built only into
 // the plain net10.0 target; the stand-in PackageManager makes one from a full name Name_Version_Architecture.
-using System;
 
 namespace Windows.ApplicationModel;
 
