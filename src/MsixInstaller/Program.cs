@@ -281,8 +281,8 @@ internal class Program
     private static bool UpdateWebview(uint major)
     {
         // The 32-bit registry view holds the EdgeUpdate client entry for the same app id that is
-        // passed to the updater below. If the key or the "pv" value is missing, the method reports
-        // failure rather than installing.
+        // passed to the updater below. If the key or the "pv" value is missing, or "pv" is no dotted
+        // version (such as an empty one), the method reports failure rather than installing.
         var edgeClient = Registry.LocalMachine.OpenSubKey(
             "SOFTWARE\\WOW6432Node\\Microsoft\\EdgeUpdate\\Clients\\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}");
         if (edgeClient == null)
@@ -290,12 +290,10 @@ internal class Program
 
         var pv = (string?)edgeClient.GetValue("pv");
         edgeClient.Dispose();
-        if (pv == null)
+        if (!Version.TryParse(pv, out var version))
             return false;
 
-        // The Version constructor throws on a malformed "pv" string. This method has no catch, so
-        // that exception leaves Main.
-        if (new Version(pv).Major >= major)
+        if (version.Major >= major)
             return true;
         
         edgeClient = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\EdgeUpdate");
@@ -312,7 +310,7 @@ internal class Program
 
         // The argument array form passes each element as a separate argument, so the '&' in the
         // second one is not split by a shell. The call then blocks until the updater exits, and
-        // its exit code is not inspected.
+        // only an exit code of 0 counts as success.
         var process = Process.Start(new ProcessStartInfo(edgeUpdatePath,
             new[]
             {
@@ -329,7 +327,7 @@ internal class Program
             return false;
         process.WaitForExit();
 
-        return true;
+        return process.ExitCode == 0;
     }
 
     private static unsafe bool ImportCertificate()
