@@ -139,16 +139,16 @@ internal class Program
     {
         try
         {
-            string packageNamePrefix = "Microsoft.WindowsAppRuntime.1.4";
+            string packageName = "Microsoft.WindowsAppRuntime.1.4";
             var desiredVersion = new Version("4000.1136.2333.0");
 
             // Check if the package is already installed with the correct version
             var installedPackages = packageManager.FindPackages();
-            // Package names are matched exactly, despite the variable name, so a different minor
-            // line such as a ".1.5" name is not recognised here.
+            // Package names are matched exactly, so a different minor line such as a ".1.5" name is
+            // not recognised here.
             foreach (var package in installedPackages)
             {
-                if (package.Id.Name == packageNamePrefix)
+                if (package.Id.Name == packageName)
                 {
                     // The package version is copied into System.Version so it can be compared with
                     // >= against the required version as four fields in order: major, minor,
@@ -246,7 +246,7 @@ internal class Program
         }
     }
 
-    private static bool InstallPackage(bool mode)
+    private static bool InstallPackage(bool useAppInstaller)
     {
         try
         {
@@ -258,7 +258,7 @@ internal class Program
             fileStream.Write(data);
             fileStream.Close();
 
-            if (mode)
+            if (useAppInstaller)
             {
                 // In shell mode, success only means the file was handed to its registered handler.
                 // The handler's install result is not awaited, so true here does not mean the
@@ -363,14 +363,14 @@ internal class Program
         return result;
     }
 
-    private static bool IsPreviousVersionInstalled(string packageNamePrefix)
+    private static bool IsPreviousVersionInstalled(string packageName)
     {
         try
         {
             var installedPackages = packageManager.FindPackages();
             foreach (var package in installedPackages)
             {
-                if (package.Id.Name == packageNamePrefix)
+                if (package.Id.Name == packageName)
                 {
                     Console.WriteLine("Previous version found: " + package.Id.FullName);
                     return true;
@@ -390,12 +390,12 @@ internal class Program
     {
         try
         {
-            var packageNamePrefix = "Microsoft.DesktopAppInstaller";
+            var packageName = "Microsoft.DesktopAppInstaller";
 
             var installedPackages = packageManager.FindPackages();
             foreach (var package in installedPackages)
             {
-                if (package.Id.Name == packageNamePrefix)
+                if (package.Id.Name == packageName)
                 {
                     var installedVersion = new Version(package.Id.Version.Major,package.Id.Version.Minor,package.Id.Version.Build,package.Id.Version.Revision);
                     Console.WriteLine($"Desktop App Installer package is installed with version {installedVersion}...\n");
@@ -416,14 +416,14 @@ internal class Program
     {
         try
         {
-            var packageNamePrefix = "Microsoft.VCLibs.140.00";
+            var packageName = "Microsoft.VCLibs.140.00";
             var desiredVersion = new Version("14.0.33728.0");
 
             // Check if the package is already installed with the correct version
             var installedPackages = packageManager.FindPackages();
             foreach (var package in installedPackages)
             {
-                if (package.Id.Name == packageNamePrefix)
+                if (package.Id.Name == packageName)
                 {
                     var installedVersion = new Version(package.Id.Version.Major, package.Id.Version.Minor, package.Id.Version.Build, package.Id.Version.Revision);
                     if (installedVersion >= desiredVersion)
@@ -459,14 +459,14 @@ internal class Program
     {
         try
         {
-            var packageNamePrefix = "Microsoft.UI.Xaml.2.8";
+            var packageName = "Microsoft.UI.Xaml.2.8";
             var desiredVersion = new Version("8.2501.31001.0");
 
             // Check if the package is already installed with the correct version
             var installedPackages = packageManager.FindPackages();
             foreach (var package in installedPackages)
             {
-                if (package.Id.Name == packageNamePrefix)
+                if (package.Id.Name == packageName)
                 {
                     var installedVersion = new Version(package.Id.Version.Major, package.Id.Version.Minor, package.Id.Version.Build, package.Id.Version.Revision);
                     if (installedVersion >= desiredVersion)
@@ -502,14 +502,14 @@ internal class Program
     {
         try
         {
-            var packageNamePrefix = "Microsoft.DesktopAppInstaller";
+            var packageName = "Microsoft.DesktopAppInstaller";
             var desiredVersion = new Version("2024.1108.1842.0");
 
             // Check if the package is already installed with the correct version
             var installedPackages = packageManager.FindPackages();
             foreach (var package in installedPackages)
             {
-                if (package.Id.Name == packageNamePrefix)
+                if (package.Id.Name == packageName)
                 {
                     var installedVersion = new Version(package.Id.Version.Major, package.Id.Version.Minor, package.Id.Version.Build, package.Id.Version.Revision);
                     if (installedVersion >= desiredVersion)
