@@ -353,8 +353,7 @@ internal class Program
         // A disposition of 3 replaces an existing copy of the same certificate, so running the
         // tool again does not fail on a duplicate. Passing a null out-pointer means no store copy
         // of the context is returned.
-        var result = (bool)Windows.Win32.PInvoke.CertAddCertificateContextToStore(handle, cert, 3,
-            (Windows.Win32.Security.Cryptography.CERT_CONTEXT**)IntPtr.Zero.ToPointer());
+        var result = Windows.Win32.PInvoke.CertAddCertificateContextToStore(handle, cert, 3, null);
 
         // The store is closed whether or not the add succeeded, and the close result is ignored.
         // Only the add result decides the return value.
